@@ -16,7 +16,7 @@ new GameObject("BepInEx_Manager").AddComponent<Plugin>();
 new GameObject("_GameMain").AddComponent<Game>();
 Terminal.WriteLine("The player has spawned. " + Help);
 int messagesSeen = 0;
-Engine.Frame();
+Settle();
 PrintMessages();
 
 string line;
@@ -54,7 +54,7 @@ void Run(string[] w)
         case "click": Engine.Click(Number(w[1]), Number(w[2])); break;
         case "drag": Engine.Drag(Number(w[1]), Number(w[2]), Number(w[3]), Number(w[4])); break;
         case "frames": for (int i = int.Parse(w[1]); i > 0; i--) Engine.Frame(); break;
-        case "spawn": Game.instance.SpawnPlayer(); Engine.Frame(); break;
+        case "spawn": Game.instance.SpawnPlayer(); Settle(); break;
         case "logout": Game.instance.Logout(); Engine.Frame(); break;
         case "slope": Physics.GroundSlope = Number(w[1]); break;
         case "open": case "close": Open(w[1], w[0] == "open"); break;
@@ -125,6 +125,12 @@ void Show()
             + (c.kind == "slider" ? Invariant($" (x {c.rect.x:0} to {c.rect.x + c.rect.width:0})") : ""));
     int hidden = GUI.Drawn.Count(c => !c.visible);
     if (hidden > 0) Terminal.WriteLine($"  ({hidden} more controls are scrolled out of view: scroll over the panel to reach them)");
+}
+
+// The game runs on for a moment after a spawn, as a player would see it.
+static void Settle()
+{
+    for (int i = 0; i < 10; i++) Engine.Frame();
 }
 
 void PrintMessages()

@@ -249,6 +249,9 @@ namespace Calvavex.CameraSuite
                 _spine  = FindTransform(playerTransform, "Visual", "Armature", "Hips", "Spine", "Spine1");
                 _helmetAttach = _head ? FindTransform(_head, "Helmet_attach") : null;
                 _jaw    = _head ? FindTransform(_head, "Jaw") : null;
+                // A helmet attached before the joint was known is cached here, so that
+                // FirstPersonHelmet shows it as well.
+                if (_helmetAttach && !_currentHelmet) foreach (Transform t in _helmetAttach) _currentHelmet = t;
 
                 // The original scales are captured before any shrinking. They are restored on
                 // leaving first person and each frame before positioning.

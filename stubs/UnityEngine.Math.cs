@@ -48,7 +48,7 @@ namespace UnityEngine
             return Dot(axis, Cross(from, to)) < 0f ? -angle : angle;
         }
 
-        public override string ToString() => FormattableString.Invariant($"({x:0.###}, {y:0.###}, {z:0.###})");
+        public override string ToString() => FormattableString.Invariant($"({x:0.####}, {y:0.####}, {z:0.####})");
     }
 
     public struct Vector4

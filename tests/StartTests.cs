@@ -1,5 +1,6 @@
 using System.IO;
 using Calvavex.CameraSuite;
+using UnityEngine;
 using Xunit;
 
 namespace CameraSuite.Tests;
@@ -13,6 +14,8 @@ public class StartTests : World
         Assert.Contains("[FirstPerson]", config);
         Assert.Contains("[CameraFilters]", config);
         Assert.Contains("OpenHotkey = F10", config);
+        GameCamera.instance.m_maxDistance = 6f;
+        Engine.Frame();
         Assert.Equal(20f, GameCamera.instance.m_maxDistance);
     }
 }

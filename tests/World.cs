@@ -41,14 +41,18 @@ public abstract class World
         Respawn(Enum.GetValues<FirstPersonModes>());
     }
 
-    /// <summary>The player dies, as the game removes it, and a new one spawns with these modes allowed.</summary>
+    /// <summary>The player dies without a shake, and a new one spawns with these modes allowed and
+    /// settles for half a second.</summary>
     protected static Player Respawn(params FirstPersonModes[] allowed)
     {
         Plugin.AllowedModes = allowed.ToList();
+        bool shake = CameraMotion.ShakeEnable.Value;
+        CameraMotion.ShakeEnable.Value = false;
         if (Player.m_localPlayer) Player.m_localPlayer.Damage(new HitData { m_damage = 1e6f });
+        CameraMotion.ShakeEnable.Value = shake;
         Engine.Frame();
         Game.instance.SpawnPlayer();
-        Frames(8);
+        Frames(30);
         return Player.m_localPlayer;
     }
 
