@@ -55,7 +55,7 @@ void Run(string[] w)
         case "drag": Engine.Drag(Number(w[1]), Number(w[2]), Number(w[3]), Number(w[4])); break;
         case "frames": for (int i = int.Parse(w[1]); i > 0; i--) Engine.Frame(); break;
         case "spawn": Game.instance.SpawnPlayer(); Settle(); break;
-        case "logout": Game.instance.Logout(); Engine.Frame(); break;
+        case "logout": Game.instance.Logout(); Settle(); break;
         case "slope": Physics.GroundSlope = Number(w[1]); break;
         case "open": case "close": Open(w[1], w[0] == "open"); break;
         case "show": Show(); break;
