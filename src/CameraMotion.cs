@@ -169,14 +169,12 @@ public static class CameraMotion
             bool mod = true;
             foreach (var m in ks.Modifiers)
                 if (!Input.GetKey(m)) { mod = false; break; }
-            if (mod) _swappedShoulder = !_swappedShoulder;
-        }
-
-        if (_swappedShoulder)
-        {
+            if (!mod) return;
+            _swappedShoulder = !_swappedShoulder;
             float x = cam.m_3rdOffset.x;
-            // The new side is chosen from the current offset's sign, moving the camera to the
-            // opposite shoulder at the configured distance.
+            // The new side is chosen once per press from the current offset's sign, moving the
+            // camera to the opposite shoulder at the configured distance, where it stays until
+            // the next press.
             float sign = x >= 0 ? -ShoulderOffset.Value : ShoulderOffset.Value;
             cam.m_3rdOffset = new Vector3(sign, cam.m_3rdOffset.y, cam.m_3rdOffset.z);
         }
