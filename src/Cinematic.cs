@@ -205,10 +205,11 @@ public static class CinematicAndFreeCamera
 
         // Snapshot current position/rotation
         _freeCamPos = unityCam.transform.position;
-        // Euler x comes back in 0–360, so looking up gives about 330 rather than −30; the clamp in
-        // FreeCamTick then pushes it to 89.
+        // Euler x comes back in 0–360, so looking up gives about 330 rather than −30; it is
+        // brought into −180–180 so that the clamp in FreeCamTick keeps the view.
         _yaw = unityCam.transform.eulerAngles.y;
         _pitch = unityCam.transform.eulerAngles.x;
+        if (_pitch > 180f) _pitch -= 360f;
 
         gameCam.enabled = false;
 
