@@ -73,6 +73,9 @@ public abstract class World
         for (int i = 0; i < frames; i++) { Input.KeysHeld.UnionWith(keys); Engine.Frame(); }
     }
 
+    protected static void Near(Vector3 expected, Vector3 actual) =>
+        Assert.True((expected - actual).magnitude < 1e-3f, $"expected {expected}, got {actual}");
+
     protected static float Distance => (float)Plugin.GameCameraDistanceField.GetValue(GameCamera.instance);
     protected static Camera GameCameraView => GameCamera.instance.GetComponent<Camera>();
     protected static string LastMessage => MessageHud.Messages.LastOrDefault();
