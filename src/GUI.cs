@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using BepInEx.Configuration;
 using UnityEngine;
 
@@ -340,7 +341,8 @@ public static class CameraSuiteGUI
 
     private static float EnumToggle<T>(float y, string label, ConfigEntry<T> entry) where T : Enum
     {
-        var values = (T[])Enum.GetValues(typeof(T));
+        // Members that share a number appear once, so each step reaches a new value.
+        var values = ((T[])Enum.GetValues(typeof(T))).Distinct().ToArray();
         // If the stored value isn't one of the defined values, idx is −1; the ◀ button then lands
         // on the second-to-last value and ▶ on the first.
         int idx = Array.IndexOf(values, entry.Value);
