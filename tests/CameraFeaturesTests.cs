@@ -99,11 +99,7 @@ public class CameraFeaturesTests : World
     [Fact]
     public void WheelDoesNotSwitchWhilePlacingWithMapOpenAtAStationOrInInventory()
     {
-        Player player = Player.m_localPlayer;
-        Animator inventory = InventoryGui.instance.GetComponent<Animator>();
-        foreach (System.Action<bool> open in new System.Action<bool>[]
-                 { v => player.m_placeMode = v, v => Minimap.m_open = v, v => inventory.SetBool("visible", v),
-                   v => player.m_currentStation = v ? new GameObject("Workbench").AddComponent<CraftingStation>() : null })
+        foreach (System.Action<bool> open in WheelBlockers())
         {
             open(true);
             ScrollAtClosestZoom();

@@ -59,11 +59,7 @@ public class CameraMotionTests : World
         Engine.Scroll(-1f);
         Frames(60);
         float target = Distance;
-        Player player = Player.m_localPlayer;
-        Animator inventory = InventoryGui.instance.GetComponent<Animator>();
-        foreach (System.Action<bool> open in new System.Action<bool>[]
-                 { v => player.m_placeMode = v, v => Minimap.m_open = v, v => inventory.SetBool("visible", v),
-                   v => player.m_currentStation = v ? new GameObject("Workbench").AddComponent<CraftingStation>() : null })
+        foreach (System.Action<bool> open in WheelBlockers())
         {
             open(true);
             Engine.Scroll(-1f);

@@ -56,6 +56,19 @@ public abstract class World
         return Player.m_localPlayer;
     }
 
+    /// <summary>Each opens or closes one of the places where the wheel has another use: build
+    /// mode, the map, the inventory and a crafting station.</summary>
+    protected static System.Action<bool>[] WheelBlockers()
+    {
+        Player player = Player.m_localPlayer;
+        Animator inventory = InventoryGui.instance.GetComponent<Animator>();
+        return new System.Action<bool>[]
+        {
+            v => player.m_placeMode = v, v => Minimap.m_open = v, v => inventory.SetBool("visible", v),
+            v => player.m_currentStation = v ? new GameObject("Workbench").AddComponent<CraftingStation>() : null,
+        };
+    }
+
     protected static void Frames(int count)
     {
         for (int i = 0; i < count; i++) Engine.Frame();
