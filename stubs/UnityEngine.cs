@@ -126,7 +126,6 @@ namespace UnityEngine
         public Quaternion localRotation { get; set; } = Quaternion.identity;
         public Vector3 localScale { get; set; } = Vector3.one;
         public Transform parent { get => _parent; set => SetParent(value, true); }
-        public int childCount => children.Count;
 
         private Vector3 lossyScale => _parent ? Vector3.Scale(_parent.lossyScale, localScale) : localScale;
 
@@ -227,7 +226,7 @@ namespace UnityEngine
         private static readonly Dictionary<(Type, string), MethodInfo> Messages = new();
 
         /// <summary>GUI events for the next frame; each gets an OnGUI pass before the Repaint.</summary>
-        public static readonly List<Event> PendingEvents = new();
+        private static readonly List<Event> PendingEvents = new();
         /// <summary>Where the mouse pointer is on the screen.</summary>
         public static Vector2 MousePosition = new(Screen.width / 2f, Screen.height / 2f);
         /// <summary>What drew the last frame's screen: "plain", or a material's shader and values.</summary>
