@@ -38,7 +38,7 @@ namespace BepInEx
         protected BaseUnityPlugin()
         {
             var info = (BepInPlugin)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin));
-            Config = new Configuration.ConfigFile(Path.Combine(Paths.ConfigPath, info.GUID + ".cfg"), true);
+            Config = new Configuration.ConfigFile(Path.Combine(Paths.ConfigPath, info.GUID + ".cfg"));
         }
 
         public Configuration.ConfigFile Config { get; }
@@ -53,15 +53,13 @@ namespace BepInEx.Configuration
         /// <summary>Values read from the file whose entries are not bound yet.</summary>
         private readonly Dictionary<(string Section, string Key), string> _unbound = new();
 
-        public ConfigFile(string configPath, bool saveOnInit)
+        public ConfigFile(string configPath)
         {
             ConfigFilePath = configPath;
             if (File.Exists(configPath)) Reload();
-            else if (saveOnInit) Save();
         }
 
         public string ConfigFilePath { get; }
-        public bool SaveOnConfigSet { get; set; } = true;
         public IEnumerable<ConfigEntryBase> Entries => _entries;
 
         private void Reload()
@@ -87,7 +85,7 @@ namespace BepInEx.Configuration
                 _unbound.Remove((section, key));
             }
             _entries.Add(entry);
-            if (SaveOnConfigSet) Save();
+            Save();
             return entry;
         }
 
@@ -149,7 +147,7 @@ namespace BepInEx.Configuration
                 if (Equals(_value, value)) return;
                 _value = value;
                 SettingChanged?.Invoke(this, EventArgs.Empty);
-                if (ConfigFile.SaveOnConfigSet) ConfigFile.Save();
+                ConfigFile.Save();
             }
         }
 

@@ -1,4 +1,4 @@
-using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Calvavex.CameraSuite;
@@ -78,7 +78,7 @@ public class SettingsPanelTests : World
         Click(IndexOf("▶"));
         Assert.Equal(CameraFilterMode.None, CameraFilters.ActiveFilter.Value);
 
-        var seen = new System.Collections.Generic.List<int>();
+        var seen = new List<int>();
         for (int i = 0; i < 60; i++)
         {
             Click(IndexOf("▶"));

@@ -58,11 +58,11 @@ public abstract class World
 
     /// <summary>Each opens or closes one of the places where the wheel has another use: build
     /// mode, the map, the inventory and a crafting station.</summary>
-    protected static System.Action<bool>[] WheelBlockers()
+    protected static Action<bool>[] WheelBlockers()
     {
         Player player = Player.m_localPlayer;
         Animator inventory = InventoryGui.instance.GetComponent<Animator>();
-        return new System.Action<bool>[]
+        return new Action<bool>[]
         {
             v => player.m_placeMode = v, v => Minimap.m_open = v, v => inventory.SetBool("visible", v),
             v => player.m_currentStation = v ? new GameObject("Workbench").AddComponent<CraftingStation>() : null,
