@@ -4,7 +4,6 @@
 using System;
 using System.Globalization;
 using System.Linq;
-using BepInEx;
 using Calvavex.CameraSuite;
 using UnityEngine;
 using Terminal = System.Console;
