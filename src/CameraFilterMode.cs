@@ -10,7 +10,7 @@ namespace Calvavex.CameraSuite;
         None = 0,
         Grayscale = 1,
         GrayscaleRGB = 2,
-        NightVision = 2,
+        NightVision = 60,
         Negative = 3,
         ColorFilter = 4,
         ColorCorrection = 5,

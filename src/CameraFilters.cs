@@ -250,6 +250,7 @@ public class CameraFilterRenderer : MonoBehaviour
         R(CameraFilterMode.Ascii,                 "MyShaders/Ascii");
         R(CameraFilterMode.Terminal,              "MyShaders/Terminal");
         R(CameraFilterMode.ThermalVision,         "MyShaders/ThermalVision");
+        R(CameraFilterMode.NightVision,           "MyShaders/NightVision");
         R(CameraFilterMode.OldTV,                 "MyShaders/OldTV");
 
         // Runs after all materials exist; Set skips any mode whose shader failed to load.
@@ -516,9 +517,9 @@ public class CameraFilterRenderer : MonoBehaviour
                 mat.SetInt("_scaleY", (int)CameraFilters.GridScaleY.Value);
                 break;
             case CameraFilterMode.Zebra:
-            // Both modes read ZebraSize and share the same fixed saturation, speed and axis.
+            // Each mode reads its own size; both share the same fixed saturation, speed and axis.
             case CameraFilterMode.WhiteDot:
-                mat.SetFloat("_size",       CameraFilters.ZebraSize.Value);
+                mat.SetFloat("_size",       mode == CameraFilterMode.WhiteDot ? CameraFilters.WhiteDotSize.Value : CameraFilters.ZebraSize.Value);
                 mat.SetFloat("_saturation", 1f);
                 mat.SetFloat("_speed",      1f);
                 mat.SetInt("_axis",         0);

@@ -61,6 +61,8 @@ public static class CameraMotion
     // Weapon sway
     private static float _swayTimer;
     private static Vector3 _swayOffset;
+    /// <summary>The hand that holds _swayOffset; a new player's hand starts from its rest pose.</summary>
+    private static Transform _swayHand;
 
     // Crouch offset
     private static float _crouchBlend;
@@ -373,12 +375,16 @@ public static class CameraMotion
         // Vertical sway runs at half the horizontal rate, so the hand traces a figure-eight-like
         // path instead of a line.
         float swayY = Mathf.Sin(_swayTimer * 0.5f) * WeaponSwayAmplitude.Value;
+        Vector3 previous = _swayOffset;
         _swayOffset = new Vector3(swayX, swayY, 0f);
 
         // The right-hand transform is read by reflection each call; if the field or transform is
         // absent, no sway is applied.
         var rightHand = (Transform)AccessTools.Field(typeof(Player), "m_rightItemTransform")?.GetValue(player);
+        // Only the change since the last frame is added, so the hand stays within the sway's
+        // amplitude of its rest pose.
         if (rightHand)
-            rightHand.localPosition += _swayOffset;
+            rightHand.localPosition += _swayOffset - (rightHand == _swayHand ? previous : Vector3.zero);
+        _swayHand = rightHand;
     }
 }

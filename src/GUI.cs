@@ -23,6 +23,8 @@ public static class CameraSuiteGUI
     private const float PanelH = 680f;
 
     private static Vector2 _scroll = Vector2.zero;
+    /// <summary>Height of the content drawn on the last pass; the scroll view reaches all of it.</summary>
+    private static float _contentHeight = 1600f;
     /// <summary>
     /// Only the size matters here; Toggle recentres the window each time the panel opens.
     /// </summary>
@@ -78,11 +80,12 @@ public static class CameraSuiteGUI
         if (!IsOpen) return;
         InitStyles();
 
-        // Drag: allow dragging the window
-        if (Event.current.type == EventType.MouseDown && _windowRect.Contains(Event.current.mousePosition))
+        // Drag: allow dragging the window by its header
+        if (Event.current.type == EventType.MouseDown &&
+            new Rect(_windowRect.x, _windowRect.y, PanelW, 32f).Contains(Event.current.mousePosition))
         {
-            // A press anywhere inside the window starts a drag, including on sliders and buttons,
-            // so dragging a slider also moves the window.
+            // Only a press on the header above the scroll view starts a drag, so sliders and the
+            // scrollbar below it take their own drags.
             _dragging = true;
             // Offset from the top-left corner to the cursor, so the window keeps the same grab
             // point while it moves.
@@ -114,7 +117,7 @@ public static class CameraSuiteGUI
         _scroll = GUI.BeginScrollView(
             new Rect(0, 32, PanelW, PanelH - 36),
             _scroll,
-            new Rect(0, 0, PanelW - 20, 1600f));
+            new Rect(0, 0, PanelW - 20, _contentHeight));
 
         // Running layout cursor: each widget helper draws at y and returns the next free y, so
         // sections shift when options hide or show.
@@ -283,8 +286,8 @@ public static class CameraSuiteGUI
             y += 44f;
         }
 
-        // The scroll content height is fixed at 1600 px, so rows drawn below that are unreachable
-        // if every section is expanded.
+        // The next pass scrolls over the height drawn here, so every expanded row can be reached.
+        _contentHeight = y;
         GUI.EndScrollView();
     }
 

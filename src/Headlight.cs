@@ -166,15 +166,14 @@ namespace Calvavex.CameraSuite
             if (!Enable.Value) { DestroyLight(); return; }
 
             // head must be non-null here; a null head.parent leaves the light at the scene root.
-            // Offsets below use world axes, so Depth moves along world Z whatever way the head
-            // faces.
+            // Height is along world up, and Depth along the way the head faces.
             EnsureLight(head.parent);
 
             // Track position every frame.
             _lightObj.transform.position =
                 head.position +
                 Vector3.up      * Height.Value +
-                Vector3.forward * Depth.Value;
+                head.forward    * Depth.Value;
 
             // Only one hotkey is handled per frame, and the else-if order gives the toggle
             // priority. Intensity steps are clamped: 7.9 + 0.25 gives 8.

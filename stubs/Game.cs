@@ -236,8 +236,6 @@ public class Player : Humanoid
 
     private void Update()
     {
-        // The animator poses the hand afresh every frame.
-        m_rightItemTransform.localPosition = new Vector3(0f, 1.1f, 0f);
         bool input = TakeInput();
         if (input)
         {

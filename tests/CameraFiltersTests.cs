@@ -84,12 +84,12 @@ public class CameraFiltersTests : World
         Assert.Contains("ActiveFilter = Grayscale", File.ReadAllText(Plugin.Instance.Config.ConfigFilePath));
 
         var seen = new[] { CameraFilterMode.Grayscale }.ToList();
-        for (int i = 0; i < 59; i++)
+        for (int i = 0; i < 60; i++)
         {
             Press(KeyCode.F, KeyCode.LeftControl);
             seen.Add(CameraFilters.ActiveFilter.Value);
         }
-        Assert.Equal(60, seen.Select(m => (int)m).Distinct().Count());
+        Assert.Equal(61, seen.Select(m => (int)m).Distinct().Count());
         Assert.Equal(CameraFilterMode.None, seen.Last());
 
         CameraFilters.ActiveFilter.Value = (CameraFilterMode)99;
@@ -117,6 +117,10 @@ public class CameraFiltersTests : World
         CameraFilters.ActiveFilter.Value = CameraFilterMode.ColorFilter;
         Engine.Frame();
         Assert.Equal("MyShaders/ColorFilter ", Engine.ScreenImage);
+
+        CameraFilters.ActiveFilter.Value = CameraFilterMode.NightVision;
+        Engine.Frame();
+        Assert.Equal("MyShaders/NightVision ", Engine.ScreenImage);
     }
 
     [Theory]

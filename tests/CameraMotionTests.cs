@@ -131,6 +131,12 @@ public class CameraMotionTests : World
         Assert.Equal(new Vector3(0f, 1.1f, 0f), player.m_rightItemTransform.localPosition);
         Respawn(FirstPersonHelmet);
         Frames(5);
-        Assert.NotEqual(new Vector3(0f, 1.1f, 0f), Player.m_localPlayer.m_rightItemTransform.localPosition);
+        Transform hand = Player.m_localPlayer.m_rightItemTransform;
+        Assert.NotEqual(new Vector3(0f, 1.1f, 0f), hand.localPosition);
+        for (int i = 0; i < 300; i++)
+        {
+            Frames(1);
+            Assert.True((hand.localPosition - new Vector3(0f, 1.1f, 0f)).magnitude <= 0.02f * 1.42f, $"hand at {hand.localPosition}");
+        }
     }
 }

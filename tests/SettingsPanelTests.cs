@@ -19,11 +19,17 @@ public class SettingsPanelTests : World
         DrawnControl control = GUI.Drawn[index];
         if (!control.visible)
         {
-            Engine.MousePosition = new Vector2(Window.x + Window.width / 2f, Window.y + Window.height / 2f);
-            Engine.Scroll((Window.y + Window.height / 2f - control.rect.y) / 100f);
+            ScrollPanel((Window.y + Window.height / 2f - control.rect.y) / 100f);
             control = GUI.Drawn[index];
         }
         Engine.Click(control.rect.x + control.rect.width * across, control.rect.y + control.rect.height / 2f);
+    }
+
+    /// <summary>The wheel turns by the value over the middle of the panel.</summary>
+    private static void ScrollPanel(float value)
+    {
+        Engine.MousePosition = new Vector2(Window.x + Window.width / 2f, Window.y + Window.height / 2f);
+        Engine.Scroll(value);
     }
 
     private static void OpenPanel()
@@ -74,17 +80,17 @@ public class SettingsPanelTests : World
     {
         OpenPanel();
         Click(IndexOf("◀"));
-        Assert.Equal(CameraFilterMode.OldTV, CameraFilters.ActiveFilter.Value);
+        Assert.Equal(CameraFilterMode.NightVision, CameraFilters.ActiveFilter.Value);
         Click(IndexOf("▶"));
         Assert.Equal(CameraFilterMode.None, CameraFilters.ActiveFilter.Value);
 
         var seen = new List<int>();
-        for (int i = 0; i < 60; i++)
+        for (int i = 0; i < 61; i++)
         {
             Click(IndexOf("▶"));
             seen.Add((int)CameraFilters.ActiveFilter.Value);
         }
-        Assert.Equal(Enumerable.Range(1, 59).Append(0), seen);
+        Assert.Equal(Enumerable.Range(1, 60).Append(0), seen);
     }
 
     [Fact]
@@ -102,11 +108,27 @@ public class SettingsPanelTests : World
     }
 
     [Fact]
-    public void DraggingTheWindowMovesIt()
+    public void DraggingTheHeaderMovesTheWindowAndDraggingASliderSetsIt()
     {
         OpenPanel();
+        ScrollPanel(30f);
+        DrawnControl slider = GUI.Drawn[IndexOf("Max Zoom Distance") + 1];
+        Engine.Drag(slider.rect.x + 1f, slider.rect.y + 5f, slider.rect.x + slider.rect.width, slider.rect.y + 5f);
+        Assert.Equal(200f, Plugin.OrbitalMaxDistance.Value);
+        Assert.Equal(new Rect(720f, 200f, 480f, 680f), Window);
+
         Engine.Drag(800f, 210f, 700f, 310f);
         Assert.Equal(new Rect(620f, 300f, 480f, 680f), Window);
+    }
+
+    [Fact]
+    public void WithEverySectionExpandedTheLastRowsCanBeScrolledTo()
+    {
+        Plugin.OverrideFoV.Value = true;
+        Headlight.Enable.Value = true;
+        OpenPanel();
+        ScrollPanel(-30f);
+        Assert.True(GUI.Drawn.Single(c => c.text != null && c.text.StartsWith("Controls:")).visible);
     }
 
     [Fact]
