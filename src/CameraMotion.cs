@@ -61,7 +61,6 @@ public static class CameraMotion
     // Weapon sway
     private static float _swayTimer;
     private static Vector3 _swayOffset;
-    /// <summary>The hand that holds _swayOffset; a new player's hand starts from its rest pose.</summary>
     private static Transform _swayHand;
 
     // Crouch offset
@@ -382,7 +381,7 @@ public static class CameraMotion
         // absent, no sway is applied.
         var rightHand = (Transform)AccessTools.Field(typeof(Player), "m_rightItemTransform")?.GetValue(player);
         // Only the change since the last frame is added, so the hand stays within the sway's
-        // amplitude of its rest pose.
+        // amplitude of its rest pose; a new player's hand starts from that pose.
         if (rightHand)
             rightHand.localPosition += _swayOffset - (rightHand == _swayHand ? previous : Vector3.zero);
         _swayHand = rightHand;

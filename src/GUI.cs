@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using BepInEx.Configuration;
 using UnityEngine;
 
@@ -344,8 +343,7 @@ public static class CameraSuiteGUI
 
     private static float EnumToggle<T>(float y, string label, ConfigEntry<T> entry) where T : Enum
     {
-        // Members that share a number appear once, so each step reaches a new value.
-        var values = ((T[])Enum.GetValues(typeof(T))).Distinct().ToArray();
+        var values = (T[])Enum.GetValues(typeof(T));
         // If the stored value isn't one of the defined values, idx is −1; the ◀ button then lands
         // on the second-to-last value and ▶ on the first.
         int idx = Array.IndexOf(values, entry.Value);
