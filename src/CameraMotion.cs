@@ -176,8 +176,8 @@ public static class CameraMotion
             // The new side is chosen once per press from the current offset's sign, moving the
             // camera to the opposite shoulder at the configured distance, where it stays until
             // the next press.
-            float sign = x >= 0 ? -ShoulderOffset.Value : ShoulderOffset.Value;
-            cam.m_3rdOffset = new Vector3(sign, cam.m_3rdOffset.y, cam.m_3rdOffset.z);
+            float newX = x >= 0 ? -ShoulderOffset.Value : ShoulderOffset.Value;
+            cam.m_3rdOffset = new Vector3(newX, cam.m_3rdOffset.y, cam.m_3rdOffset.z);
         }
     }
 
@@ -297,15 +297,15 @@ public static class CameraMotion
         bool leanLeft  = IsHeld(LeanLeftHotkey.Value);
         bool leanRight = IsHeld(LeanRightHotkey.Value);
 
-        float ta = 0f, tt = 0f;
+        float targetAngle = 0f, targetTranslation = 0f;
         // Holding both lean keys, or neither, returns to upright.
-        if (leanLeft  && !leanRight) { ta = -LeanAngle.Value;  tt = -LeanTranslation.Value; }
-        if (leanRight && !leanLeft)  { ta =  LeanAngle.Value;  tt =  LeanTranslation.Value; }
+        if (leanLeft  && !leanRight) { targetAngle = -LeanAngle.Value;  targetTranslation = -LeanTranslation.Value; }
+        if (leanRight && !leanLeft)  { targetAngle =  LeanAngle.Value;  targetTranslation =  LeanTranslation.Value; }
 
         // Angle and translation share one lerp factor so they finish together.
         float spd = LeanSmoothing.Value * dt;
-        _currentLeanAngle       = Mathf.Lerp(_currentLeanAngle, ta, spd);
-        _currentLeanTranslation = Mathf.Lerp(_currentLeanTranslation, tt, spd);
+        _currentLeanAngle       = Mathf.Lerp(_currentLeanAngle, targetAngle, spd);
+        _currentLeanTranslation = Mathf.Lerp(_currentLeanTranslation, targetTranslation, spd);
 
         rot = rot * Quaternion.Euler(0f, 0f, _currentLeanAngle);
         // Roll is applied before the sideways shift, so the shift follows the leaned camera's

@@ -303,11 +303,11 @@ public static class CameraSuiteGUI
 
     private static float Toggle(float y, string label, ConfigEntry<bool> entry)
     {
-        // GUI.Toggle returns the new state; 'prev' is that returned state, not the old value.
-        bool prev = GUI.Toggle(new Rect(10, y, PanelW - 30f, 22f), entry.Value, "  " + label);
+        // GUI.Toggle returns the new state.
+        bool toggled = GUI.Toggle(new Rect(10, y, PanelW - 30f, 22f), entry.Value, "  " + label);
         // Writes only on change, because each ConfigEntry.Value assignment raises SettingChanged
         // and may save the config file.
-        if (prev != entry.Value) entry.Value = prev;
+        if (toggled != entry.Value) entry.Value = toggled;
         return y + 24f;
     }
 
