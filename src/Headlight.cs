@@ -16,7 +16,7 @@ namespace Calvavex.CameraSuite
         /// </summary>
         private static Light      _light;
 
-        /*── Config entries (internal so CameraSuite.cs can call BindConfig) ──*/
+        /*── Config entries (internal so Plugin.cs can call BindConfig) ──*/
         internal static ConfigEntry<bool>            Enable;
         internal static ConfigEntry<KeyboardShortcut> ToggleHotkey;
         /// <summary>
